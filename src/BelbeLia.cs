@@ -74,23 +74,26 @@ namespace BelbeLia
                     // Only direct children of the shell are found and killed here. The shell
                     // itself is killed last.
                     System.Management.ObjectQuery query = new System.Management.ObjectQuery(SUBPROCESS_QUERY + serviceProcess.Id);
-                    System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(query);
-                    System.Management.ManagementObjectCollection processList = searcher.Get();
-                    foreach (System.Management.ManagementObject obj in processList)
+                    using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(query))
+                    using (System.Management.ManagementObjectCollection processList = searcher.Get())
                     {
-                        Process p = Process.GetProcessById(Convert.ToInt32(obj.GetPropertyValue(MANAGEMENTOBJECT_PROCESSID)));
-                        try
+                        foreach (System.Management.ManagementObject obj in processList)
                         {
-                            if (p.Id != serviceProcess.Id)
+                            int id = Convert.ToInt32(obj.GetPropertyValue(MANAGEMENTOBJECT_PROCESSID));
+                            try
                             {
-                                p.Kill();
+                                Process p = Process.GetProcessById(id);
+                                if (p.Id != serviceProcess.Id)
+                                {
+                                    p.Kill();
+                                }
                             }
-                        }
-                        catch (Exception ex)
-                        {
-                            // A child that cannot be stopped is logged, and the loop goes on with
-                            // the others.
-                            writeLogEntry(EventLogEntryType.Warning, "log_error_event_stopping_subprocess", new string[2] { p.Id.ToString(), ex.Message });
+                            catch (Exception ex)
+                            {
+                                // A child that cannot be found or stopped is logged, and the loop goes on
+                                // with the others.
+                                writeLogEntry(EventLogEntryType.Warning, "log_error_event_stopping_subprocess", new string[2] { id.ToString(), ex.Message });
+                            }
                         }
                     }
                     serviceProcess.Kill();

@@ -35,12 +35,13 @@ namespace BelbeLia
  
             // Edit the binary path name to include
             // parameters for the service.
-            RegistryKey serviceKey = Registry.LocalMachine.OpenSubKey(
-                "SYSTEM\\CurrentControlSet\\services\\" + serviceName, true);
-            string sBinaryPathName = (string)serviceKey.GetValue("ImagePath", null);
-            // Appends the quoted name and parameters to ImagePath. OnStart reads them back as the
-            // second and third command-line arguments, e.g. BelbeLia.exe "Node1" "run.bat".
-            serviceKey.SetValue("ImagePath", sBinaryPathName + " \"" + serviceName + "\" \"" + serviceParms + "\"", RegistryValueKind.ExpandString);
+            using (RegistryKey serviceKey = Registry.LocalMachine.OpenSubKey(
+                "SYSTEM\\CurrentControlSet\\services\\" + serviceName, true)) {
+                string sBinaryPathName = (string)serviceKey.GetValue("ImagePath", null);
+                // Appends the quoted name and parameters to ImagePath. OnStart reads them back as the
+                // second and third command-line arguments, e.g. BelbeLia.exe "Node1" "run.bat".
+                serviceKey.SetValue("ImagePath", sBinaryPathName + " \"" + serviceName + "\" \"" + serviceParms + "\"", RegistryValueKind.ExpandString);
+            }
         }
 
         public override void Rollback(System.Collections.IDictionary savedState) {

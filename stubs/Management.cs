@@ -20,18 +20,23 @@ namespace System.Management
         public object GetPropertyValue(string propertyName) { return properties[propertyName]; }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         internal List<ManagementObject> objects = new List<ManagementObject>();
 
         public IEnumerator GetEnumerator() { return objects.GetEnumerator(); }
+
+        // Holds no handle: the objects were read from /proc.
+        public void Dispose() { }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly ObjectQuery query;
 
         public ManagementObjectSearcher(ObjectQuery query) { this.query = query; }
+
+        public void Dispose() { }
 
         public ManagementObjectCollection Get()
         {
